@@ -6,7 +6,7 @@ using System.Net;
 using System.Net.Mail;
 using System.IO;
 using System.Text.RegularExpressions;
-using SharpCompress.Reader;
+using SharpCompress.Readers;
 using Microsoft.Exchange.Data.Transport;
 using Microsoft.Exchange.Data.Transport.Email;
 using Microsoft.Exchange.Data.Transport.Smtp;
@@ -39,7 +39,7 @@ namespace EAAP
 
             FileInfo fInfo = new FileInfo(this.appPath);
             this.appPath = fInfo.DirectoryName;
-            this.logPath = appPath + "\\eaap.log";
+            this.logPath = Path.Combine(appPath, "eaap.log");
 
             OnEndOfData += new EndOfDataEventHandler(this.MyEndOfDataHandler);
         }
@@ -332,7 +332,7 @@ namespace EAAP
             Stream sAttachArchive;
 			attach.MimePart.TryGetContentReadStream(out sAttachArchive);
 
-			IReader reader = ReaderFactory.Open(sAttachArchive, SharpCompress.Common.Options.KeepStreamsOpen);
+			IReader reader = ReaderFactory.Open(sAttachArchive, new ReaderOptions { LeaveStreamOpen = true });
             int iterations = 0;
 
             while (reader.MoveToNextEntry() && (iterations < 50))
@@ -340,7 +340,7 @@ namespace EAAP
                 if (!reader.Entry.IsDirectory)
                 {
                     iterations += 1;
-                    String badExt = Path.GetExtension(reader.Entry.FilePath).ToLower().Trim();
+                    String badExt = Path.GetExtension(reader.Entry.Key).ToLower().Trim();
                     if (badExt.Length > 0 && this.mBadExts.Contains(badExt))
                     {
                         res = true;
