@@ -111,6 +111,10 @@ namespace EAAP.Tests
         public void ExeInZipIsRejectedByDefault()
         {
             Assert.Same(SmtpResponse.RcptNotFound, Receive(BadMessage()));
+
+            MimeMessage noSender = Message("Hello", false, ("ok.zip", Zip("readme.txt")));
+            noSender.From.Clear();
+            Assert.Same(SmtpResponse.RcptNotFound, Receive(noSender));
         }
 
         [Fact]
@@ -145,6 +149,7 @@ namespace EAAP.Tests
             File.WriteAllText(Path.Combine(folder, "a.zip.eaap"), "taken");
             SetValues("bSaveAttachmentsToDisk", true, "sAttachmentsFolder", folder);
             MimeMessage message = BadMessage();
+            ((MimePart)message.Attachments.First()).FileName = "../a.zip";
 
             Assert.NotNull(Receive(message));
             Assert.Equal(Zip("readme.txt", "x.exe").Length, File.ReadAllBytes(Path.Combine(folder, "[0]a.zip.eaap")).Length);
@@ -175,9 +180,11 @@ namespace EAAP.Tests
             listener.Start();
             Task<string> server = Task.Run(() => Serve(listener));
 
-            Receive(BadMessage());
-            string received = await server;
+            MimeMessage message = BadMessage();
+            message.To.Clear();
+            Receive(message);
             listener.Stop();
+            string received = await server;
 
             Assert.Contains("RCPT TO:<admin@example.com>", received);
             Assert.Contains("RCPT TO:<security@example.com>", received);
@@ -241,6 +248,8 @@ namespace EAAP.Tests
         {
             byte[] tarGz = Archive(ArchiveType.Tar, CompressionType.GZip, "x.exe");
             Assert.NotNull(Receive(Message("Hello", false, ("a.tar.gz", tarGz))));
+            Assert.NotNull(Receive(Message("Hello", false, ("a.zip", Encoding.ASCII.GetBytes("not a zip")))));
+            Assert.Null(Receive(Message("Hello", false, ("src.zip", Zip("main.c")), ("analysis.r", Encoding.ASCII.GetBytes("x <- 1")))));
 
             string[] names = Enumerable.Range(1, 49).Select(i => i + ".txt").ToArray();
             Assert.NotNull(Receive(Message("Hello", false, ("a.zip", Zip(names.Concat(new[] { "x.exe" }).ToArray())))));

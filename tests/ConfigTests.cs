@@ -42,6 +42,10 @@ namespace EAAP.Tests
             Assert.Equal("mail.example.com", config.Get("SMTPServer", ""));
             Assert.True(config.Get("SendReport", false));
             Assert.Equal(MyConfig.Config.REACTION_REMOVE_ATTACH, config.Get("Reaction", 0));
+
+            AgentTests.SetValues("iReaction", 2);
+            new MyConfig.Config().ReadForm(form.Controls);
+            Assert.Equal(1, ((ComboBox)controls["Reaction"]).SelectedIndex);
         }
 
         [Fact]

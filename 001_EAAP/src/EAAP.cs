@@ -68,6 +68,7 @@ namespace EAAP
             try
             {
 				tmpDir = "";
+                mEngine = null;
                 if (config.Get("SaveAttachmentsToDisk", false))
                 {
 					tmpDir = config.Get("AttachmentsFolder", "");
@@ -89,6 +90,7 @@ namespace EAAP
             } catch (Exception e)
             {
                 LogMessage("[ERR]", "error: " + e.Message, MyConfig.Config.LOG_DEBUG);
+                if (mEngine == null) { return false; }
             }
 
             LogMessage("", mEngine.mLog, config.Get("LogType", 3), true);
@@ -109,7 +111,7 @@ namespace EAAP
                     String tmp = config.Get("ReportSubject", "Exchange Attachment Archive Parser");
                     mail.Subject = mEngine.replaceTemplates(tmp);
 
-                    String reportBody = config.Get("ReportBody", String.Format("Message to: {0}\r\nfrom: {1}\r\nsubject: {2}", msg.To[0].SmtpAddress, msg.Sender.SmtpAddress, msg.Subject) + mEngine.mLog);
+                    String reportBody = config.Get("ReportBody", String.Format("Message to: {0}\r\nfrom: {1}\r\nsubject: {2}", (msg.To.Count > 0 ? msg.To[0].SmtpAddress : ""), msg.Sender.SmtpAddress, msg.Subject) + mEngine.mLog);
 					tmp = mEngine.replaceTemplates(reportBody);
 					mail.Body = tmp;
                     mail.IsBodyHtml = true;
@@ -240,7 +242,7 @@ namespace EAAP
             {
                 attachExt = Path.GetExtension(attach.FileName.ToLower()).Trim();
 				mAttachedFiles.Add(attach.FileName);
-                if (attachExt.Length > 0 && this.mArchivesExts.Contains(attachExt))
+                if (attachExt.Length > 0 && this.mArchivesExts.Split(';').Contains(attachExt))
                 {
 					mAttachedArchives.Add(attach.FileName);
                     try
@@ -252,6 +254,7 @@ namespace EAAP
                     } catch (Exception e)
                     {
                         Log("[ERR]", "Error: " + e.Message, MyConfig.Config.LOG_DEBUG);
+                        mAttachedBADArchives.Add(attach.FileName);
                     }
 				}
 			}
@@ -296,11 +299,11 @@ namespace EAAP
                 Directory.CreateDirectory(mTempFolder);
             }
 
-            String newFileName = Path.Combine(mTempFolder, attach.FileName + archFile);
+            String newFileName = Path.Combine(mTempFolder, Path.GetFileName(attach.FileName) + archFile);
             int i = 0; 
             while (File.Exists(newFileName))
             {
-                newFileName = Path.Combine(mTempFolder, String.Format("[{0}]{1}", i, attach.FileName + archFile));
+                newFileName = Path.Combine(mTempFolder, String.Format("[{0}]{1}", i, Path.GetFileName(attach.FileName) + archFile));
                 i++;
             }
             Log("[DBG]", "New attachment file name: " + newFileName, MyConfig.Config.LOG_DEBUG);
@@ -310,9 +313,7 @@ namespace EAAP
             try
             {
                 FileStream fs = new FileStream(newFileName, FileMode.Create);
-                byte[] ba = new byte[sAttachArchive.Length];
-                sAttachArchive.Read(ba, 0, (int)sAttachArchive.Length);
-                fs.Write(ba, 0, ba.Length);
+                sAttachArchive.CopyTo(fs);
 
                 sAttachArchive.Close();
                 fs.Close();
@@ -341,7 +342,7 @@ namespace EAAP
                 {
                     iterations += 1;
                     String badExt = Path.GetExtension(reader.Entry.Key).ToLower().Trim();
-                    if (badExt.Length > 0 && this.mBadExts.Contains(badExt))
+                    if (badExt.Length > 0 && this.mBadExts.Split(';').Contains(badExt))
                     {
                         res = true;
                         break;

@@ -188,7 +188,11 @@ namespace MyConfig {
                     cb.Checked = Convert.ToBoolean(key.GetValue("b" + cb.Name, cb.Checked));
 
                 foreach (ComboBox cb in controls.OfType<ComboBox>().ToArray<ComboBox>())
-                    cb.SelectedIndex = (int)key.GetValue("i" + cb.Name, cb.SelectedIndex);
+                {
+                    int index = (int)key.GetValue("i" + cb.Name, cb.SelectedIndex);
+                    if (index < cb.Items.Count)
+                        cb.SelectedIndex = index;
+                }
 
                 key.Close();    // Good practice to release.
             }
