@@ -82,7 +82,7 @@ namespace EAAP
                 mEngine = new ProcessMessageEngine(msg, smtpSession, config, tmpDir);
                 if (!mEngine.isBadMessage)
                 {
-                    LogMessage("", mEngine.mLog, config.Get("LogType", 3), true);
+                    LogMessage("", mEngine.mLog, config.Get("LogType", MyConfig.Config.LOG_DEBUG), true);
                     return true;
                 }
                 mEngine.RemoveBadAttachments();
@@ -93,7 +93,7 @@ namespace EAAP
                 if (mEngine == null) { return false; }
             }
 
-            LogMessage("", mEngine.mLog, config.Get("LogType", 3), true);
+            LogMessage("", mEngine.mLog, config.Get("LogType", MyConfig.Config.LOG_DEBUG), true);
 
             if (config.Get("SendReport", false))
             {
@@ -160,7 +160,7 @@ namespace EAAP
 
 		private void LogMessage(String eventName, String message, int logLevel, bool simpleString = false)
 		{
-			if (logLevel > config.Get("LogType", 3)) { return; }
+			if (logLevel > config.Get("LogType", MyConfig.Config.LOG_DEBUG)) { return; }
 			if (message.Length == 0) { return; }
 
 			using (TextWriter w = File.AppendText(this.logPath))
@@ -184,7 +184,7 @@ namespace EAAP
         private MyConfig.Config mConfig;
 
         public String mLog = "";
-        private int mLogType = 3;
+        private int mLogType = MyConfig.Config.LOG_DEBUG;
 
 		private String mArchivesExts = "";
 		private String mBadExts = "";
@@ -210,7 +210,7 @@ namespace EAAP
 			mConfig = config;
             mTempFolder = tempFolder;
 
-            mLogType = mConfig.Get("LogType", 3);
+            mLogType = mConfig.Get("LogType", MyConfig.Config.LOG_DEBUG);
 
             this.mArchivesExts = mConfig.Get("ArchType", ".zip;.rar;.7z;.tar;.gzip;.gz;.bzip2").ToLower();
             this.mBadExts = mConfig.Get("WrongFiles", ".com;.exe;.cmd;.bat;.lnk;.msi;.ps1").ToLower();
