@@ -108,12 +108,10 @@ namespace EAAP
                         mail.To.Add(new MailAddress(name));
                     }
 
-                    String tmp = config.Get("ReportSubject", "Exchange Attachment Archive Parser");
-                    mail.Subject = mEngine.replaceTemplates(tmp);
+                    mail.Subject = mEngine.replaceTemplates(config.Get("ReportSubject", "Exchange Attachment Archive Parser"));
 
                     String reportBody = config.Get("ReportBody", String.Format("Message to: {0}\r\nfrom: {1}\r\nsubject: {2}", (msg.To.Count > 0 ? msg.To[0].SmtpAddress : ""), msg.Sender.SmtpAddress, msg.Subject) + mEngine.mLog);
-					tmp = mEngine.replaceTemplates(reportBody);
-					mail.Body = tmp;
+					mail.Body = mEngine.replaceTemplates(reportBody);
                     mail.IsBodyHtml = true;
 
                     if (config.Get("IncludeAttachToReport", false))
